@@ -165,6 +165,8 @@ namespace CurveEngine
         /// <summary>Ourselves, and administrators.  Not all authenticated users.</summary>
         static PipeSecurity PipeAcl()
         {
+            // Only Windows has pipe ACLs; elsewhere the pipe takes none.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
             PipeSecurity s = new PipeSecurity();
             // Each rule is added on its own, so if one cannot be built the other still applies.
             try

@@ -1,0 +1,104 @@
+// Stand-in for curve-controller-loop.exe, the program that reads the real pad and drives a
+// virtual gamepad through the ViGEm bus, a device that is not here. It speaks the wire that
+// Loop.cs expects (JSON lines out, key=value;... lines in) and reads the pad from the world's
+// xinput file in the current directory; bus-off there stands for a bus that is not running.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+static class LoopStandIn
+{
+    static readonly JavaScriptSerializer json = new JavaScriptSerializer();
+    static readonly object outGate = new object();
+
+    static void Say(Dictionary<string, object> msg)
+    {
+        lock (outGate) { Console.Out.WriteLine(json.Serialize(msg)); Console.Out.Flush(); }
+    }
+
+    // The slot's fields in the world's xinput file, or null while the slot is empty.
+    static string[] ReadSlot(string slot)
+    {
+        try
+        {
+            foreach (string line in File.ReadAllLines("xinput"))
+            {
+                string[] f = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length >= 4 && f[0] == slot) return f;
+            }
+        }
+        catch { }
+        return null;
+    }
+
+    // Buttons, and each trigger past XInput's threshold of 30.
+    static Dictionary<string, object> Buttons(string[] f, Stopwatch sw)
+    {
+        return new Dictionary<string, object> {
+            { "b", Convert.ToInt32(f[1], f[1].StartsWith("0x") ? 16 : 10) }, { "t", sw.ElapsedMilliseconds },
+            { "lt", int.Parse(f[2]) > 30 }, { "rt", int.Parse(f[3]) > 30 },
+        };
+    }
+
+    static void Watch(string slot)
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        int n = int.Parse(slot);
+        string[] was = ReadSlot(slot);
+        // The source is said once, when the loop first reads a pad.
+        bool said = was != null;
+        if (said) Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } });
+        while (true)
+        {
+            Thread.Sleep(100);
+            string[] now = ReadSlot(slot);
+            if (now != null && !said) { said = true; Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } }); }
+            if ((was == null) != (now == null))
+                Say(new Dictionary<string, object> { { "pad", now == null ? "lost" : "found" }, { "slot", n } });
+            else if (now != null)
+            {
+                Dictionary<string, object> a = Buttons(was, sw), b = Buttons(now, sw);
+                if (!a["b"].Equals(b["b"]) || !a["lt"].Equals(b["lt"]) || !a["rt"].Equals(b["rt"])) Say(b);
+            }
+            was = now;
+        }
+    }
+
+    static int Main(string[] args)
+    {
+        if (File.Exists("bus-off"))
+        {
+            Say(new Dictionary<string, object> { { "error", "VigemBusNotFound" } });
+            return 1;
+        }
+        Dictionary<string, object> settings = new Dictionary<string, object>();
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (!args[i].StartsWith("--")) continue;
+            string name = args[i].Substring(2);
+            settings[name] = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? (object)args[++i] : true;
+        }
+        object target, slot;
+        settings.TryGetValue("target", out target);
+        if (!settings.TryGetValue("slot", out slot)) slot = "0";
+        Say(new Dictionary<string, object> {
+            { "ready", true }, { "target", target == null || target.Equals("auto") ? "x360" : target }, { "settings", settings } });
+        new Thread(() => Watch(slot.ToString())) { IsBackground = true }.Start();
+
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            Dictionary<string, object> applied = new Dictionary<string, object>();
+            foreach (string part in line.Split(';'))
+            {
+                int eq = part.IndexOf('=');
+                if (eq > 0) applied[part.Substring(0, eq).Trim()] = part.Substring(eq + 1).Trim();
+            }
+            Say(new Dictionary<string, object> { { "applied", applied } });
+        }
+        return 0;
+    }
+}
