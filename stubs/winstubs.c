@@ -114,6 +114,12 @@ static void on_signal(int sig)
 static void *ctrl_thread(void *arg)
 {
     char type;
+    sigset_t set;
+    /* A parent may have left the signals blocked; this thread takes them. */
+    sigemptyset(&set);
+    sigaddset(&set, SIGINT);
+    sigaddset(&set, SIGTERM);
+    pthread_sigmask(SIG_UNBLOCK, &set, NULL);
     while (read(ctrl_pipe[0], &type, 1) == 1)
         if (ctrl_handler) ctrl_handler(type);
     return NULL;
