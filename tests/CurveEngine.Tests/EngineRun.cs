@@ -71,7 +71,6 @@ namespace CurveEngine.Tests
 
         public EngineRun Start(params string[] args)
         {
-            lock (got) got.Clear();
             Proc = Run(Path.Combine(Bin, "curve-controller-engine"), Path.Combine(Bin, "curve-controller-engine.exe")
                 + " --data " + Data + " --bin " + BinDir + " " + string.Join(" ", args), World);
             NamedPipeClientStream pipe = new NamedPipeClientStream(".", "CurveController", PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -95,7 +94,6 @@ namespace CurveEngine.Tests
             }) { IsBackground = true }.Start();
             // Connected is not yet served: a reply says this client gets the events.
             Send("ping");
-            lock (got) got.Clear();
             return this;
         }
 
@@ -165,6 +163,7 @@ namespace CurveEngine.Tests
             Process loop;
             while ((loop = Loop()) != null) { loop.Kill(); loop.WaitForExit(); }
             Proc = null;
+            lock (got) got.Clear();
         }
 
         public void Dispose()

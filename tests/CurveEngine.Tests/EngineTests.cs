@@ -59,7 +59,7 @@ namespace CurveEngine.Tests
                 Assert.Equal(false, r["ok"]);
                 Assert.Equal("unknown command fly", r["error"]);
                 Assert.Equal(true, e.Send("ping")["ok"]);
-                Assert.Equal(2, e.Received.Count);
+                Assert.Equal(3, e.Received.Count);
             }
         }
 
