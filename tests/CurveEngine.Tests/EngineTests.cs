@@ -85,7 +85,6 @@ namespace CurveEngine.Tests
             {
                 File.WriteAllText(Path.Combine(e.Data, "controller-profiles.json"), "{\"autoStart\":false}");
                 Assert.Equal(false, e.Start().Send("status")["autoStart"]);
-                e.Send("setPadMode", new { on = false });
                 File.WriteAllText(Path.Combine(e.Data, "engine.json"), "{\"autoStart\":true}");
                 e.Stop();
                 Assert.Equal(true, e.Start().Send("status")["autoStart"]);

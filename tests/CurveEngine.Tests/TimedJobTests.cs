@@ -37,7 +37,13 @@ namespace CurveEngine.Tests
             using (EngineRun e = new EngineRun())
             {
                 File.WriteAllText(Path.Combine(e.Data, "engine.json"), "{\"autoStart\":true,\"lastStart\":{\"hideReal\":true}}");
-                Assert.Equal(true, e.Start().Event("started", m => m["auto"].Equals(true))["ok"]);
+                // The pad comes a little after the engine, as it can after logon.
+                string devices = e["devices"], xinput = e["xinput"];
+                e.Unplug("VID_");
+                e.Start();
+                e["devices"] = devices;
+                e["xinput"] = xinput;
+                Assert.Equal(true, e.Event("started", m => m["auto"].Equals(true))["ok"]);
                 Assert.Equal(true, e.Send("status")["hiding"]);
             }
         }
