@@ -43,11 +43,11 @@ static class LoopStandIn
         };
     }
 
-    static void Watch(string slot)
+    // was: the slot as it read before the loop said it is ready.
+    static void Watch(string slot, string[] was)
     {
         Stopwatch sw = Stopwatch.StartNew();
         int n = int.Parse(slot);
-        string[] was = ReadSlot(slot);
         // The source is said once, when the loop first reads a pad.
         bool said = was != null;
         if (said) Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } });
@@ -84,9 +84,10 @@ static class LoopStandIn
         object target, slot;
         settings.TryGetValue("target", out target);
         if (!settings.TryGetValue("slot", out slot)) slot = "0";
+        string[] pad = ReadSlot(slot.ToString());
         Say(new Dictionary<string, object> {
             { "ready", true }, { "target", target == null || target.Equals("auto") ? "x360" : target }, { "settings", settings } });
-        new Thread(() => Watch(slot.ToString())) { IsBackground = true }.Start();
+        new Thread(() => Watch(slot.ToString(), pad)) { IsBackground = true }.Start();
 
         string line;
         while ((line = Console.In.ReadLine()) != null)

@@ -46,11 +46,18 @@ namespace CurveEngine.Tests
             return d;
         }
 
-        // A world file's text; null when it is absent. Setting null deletes it.
+        // A world file's text; null when it is absent. Setting null deletes it. A new text takes
+        // the old one's place at once, so the engine never reads it half written.
         public string this[string file]
         {
             get { string p = Path.Combine(World, file); return File.Exists(p) ? File.ReadAllText(p) : null; }
-            set { string p = Path.Combine(World, file); if (value == null) File.Delete(p); else File.WriteAllText(p, value); }
+            set
+            {
+                string p = Path.Combine(World, file);
+                if (value == null) { File.Delete(p); return; }
+                File.WriteAllText(p + ".new", value);
+                if (File.Exists(p)) File.Replace(p + ".new", p, null); else File.Move(p + ".new", p);
+            }
         }
 
         // Leaves the world's devices and slots without the lines that name vendor.
