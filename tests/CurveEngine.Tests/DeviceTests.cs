@@ -67,6 +67,7 @@ namespace CurveEngine.Tests
                 Process p = Process.Start(steam, "30");
                 try
                 {
+                    Assert.True(EngineRun.Until(() => Process.GetProcessesByName("steam").Length > 0));
                     r = e.Send("list");
                     Assert.Empty((object[])r["controllers"]);
                     Assert.Equal(new object[] { "steam" }, r["holders"]);

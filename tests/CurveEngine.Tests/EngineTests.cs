@@ -44,7 +44,11 @@ namespace CurveEngine.Tests
                 string game = Path.Combine(e.World, "RocketLeague");
                 File.Copy("/bin/sleep", game);
                 Process p = Process.Start(game, "30");
-                try { Assert.Contains("Rocket League", (object[])e.Send("games")["games"]); }
+                try
+                {
+                    Assert.True(EngineRun.Until(() => Process.GetProcessesByName("RocketLeague").Length > 0));
+                    Assert.Contains("Rocket League", (object[])e.Send("games")["games"]);
+                }
                 finally { p.Kill(); }
             }
         }
