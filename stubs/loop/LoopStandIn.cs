@@ -48,13 +48,11 @@ static class LoopStandIn
     {
         Stopwatch sw = Stopwatch.StartNew();
         int n = int.Parse(slot);
+        string[] now = was;
         // The source is said once, when the loop first reads a pad.
-        bool said = was != null;
-        if (said) Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } });
+        bool said = false;
         while (true)
         {
-            Thread.Sleep(100);
-            string[] now = ReadSlot(slot);
             if (now != null && !said) { said = true; Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } }); }
             if ((was == null) != (now == null))
                 Say(new Dictionary<string, object> { { "pad", now == null ? "lost" : "found" }, { "slot", n } });
@@ -64,6 +62,8 @@ static class LoopStandIn
                 if (!a["b"].Equals(b["b"]) || !a["lt"].Equals(b["lt"]) || !a["rt"].Equals(b["rt"])) Say(b);
             }
             was = now;
+            Thread.Sleep(100);
+            now = ReadSlot(slot);
         }
     }
 
