@@ -176,7 +176,7 @@ namespace CurveEngine.Tests
         public void Dispose()
         {
             Stop();
-            try { Directory.Delete(World, true); Directory.Delete(Data, true); } catch { }
+            try { Directory.Delete(World, true); Directory.Delete(Data, true); if (BinDir != Bin) Directory.Delete(BinDir, true); } catch { }
         }
     }
 }
