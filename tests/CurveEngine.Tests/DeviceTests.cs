@@ -62,12 +62,9 @@ namespace CurveEngine.Tests
                 Assert.Empty((object[])r["holders"]);
 
                 e.Unplug("VID_");
-                string steam = Path.Combine(e.World, "steam");
-                File.Copy("/bin/sleep", steam);
-                Process p = Process.Start(steam, "30");
+                Process p = e.RunAs("steam");
                 try
                 {
-                    Assert.True(EngineRun.Until(() => Process.GetProcessesByName("steam").Length > 0));
                     r = e.Send("list");
                     Assert.Empty((object[])r["controllers"]);
                     Assert.Equal(new object[] { "steam" }, r["holders"]);

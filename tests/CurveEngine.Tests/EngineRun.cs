@@ -25,6 +25,8 @@ namespace CurveEngine.Tests
             { "target", "auto" }, { "exponent", 1.5 }, { "deadzone", 0.05 }, { "hideReal", true },
             { "left", new { exponent = 2, points = new double[] { 0, 0, 0.5, 0.3, 1, 1 } } }, { "right", new { deadzone = 0.1 } },
         };
+        // The example world's Xbox pad.
+        public const string XboxHid = @"HID\VID_045E&PID_0B12&IG_00\7&2C3D4E5F&0&0000";
         public readonly string World = Temp(), Data = Temp();
         public string BinDir = Bin;
         public Process Proc;
@@ -74,6 +76,16 @@ namespace CurveEngine.Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true };
             return Process.Start(psi);
+        }
+
+        // A harmless program running under another's process name, once it shows by that name.
+        public Process RunAs(string name)
+        {
+            string file = Path.Combine(World, name);
+            File.Copy("/bin/sleep", file);
+            Process p = Process.Start(file, "30");
+            Assert.True(Until(() => Process.GetProcessesByName(name).Length > 0));
+            return p;
         }
 
         public EngineRun Start(params string[] args)

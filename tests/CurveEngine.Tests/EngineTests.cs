@@ -41,14 +41,8 @@ namespace CurveEngine.Tests
         {
             using (EngineRun e = new EngineRun().Start())
             {
-                string game = Path.Combine(e.World, "RocketLeague");
-                File.Copy("/bin/sleep", game);
-                Process p = Process.Start(game, "30");
-                try
-                {
-                    Assert.True(EngineRun.Until(() => Process.GetProcessesByName("RocketLeague").Length > 0));
-                    Assert.Contains("Rocket League", (object[])e.Send("games")["games"]);
-                }
+                Process p = e.RunAs("RocketLeague");
+                try { Assert.Contains("Rocket League", (object[])e.Send("games")["games"]); }
                 finally { p.Kill(); }
             }
         }

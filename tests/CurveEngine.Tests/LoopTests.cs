@@ -7,8 +7,6 @@ namespace CurveEngine.Tests
     // The curve's commands through the engine and the loop stand-in.
     public class LoopTests
     {
-        const string XboxHid = @"HID\VID_045E&PID_0B12&IG_00\7&2C3D4E5F&0&0000";
-
         static Dictionary<string, object> Opts(bool hide)
         {
             Dictionary<string, object> o = new Dictionary<string, object>((Dictionary<string, object>)EngineRun.Curve);
@@ -28,10 +26,10 @@ namespace CurveEngine.Tests
                 Assert.Equal(true, s["hiding"]);
                 Assert.Equal(6, ((object[])s["hiddenDevices"]).Length);
                 Assert.Contains("active yes\n", e["hidhide"]);
-                Assert.Contains("device " + XboxHid + "\n", e["hidhide"]);
+                Assert.Contains("device " + EngineRun.XboxHid + "\n", e["hidhide"]);
                 Assert.Contains("app " + EngineRun.Bin + "/curve-controller-loop.exe\n", e["hidhide"]);
                 Assert.Contains("app " + EngineRun.Bin + "/curve-controller-engine\n", e["hidhide"]);
-                Assert.Contains(XboxHid.Replace(@"\", @"\\"), e.DataFile("known-pads.json"));
+                Assert.Contains(EngineRun.XboxHid.Replace(@"\", @"\\"), e.DataFile("known-pads.json"));
                 Assert.Contains("\"lastStart\":{\"target\":\"auto\",\"exponent\":1.5", e.DataFile("engine.json"));
                 Assert.Contains("\"exponent\":\"1.5\",\"deadzone\":\"0.05\"", e.Log);
                 Assert.Contains("\"l.amount\":\"2\",\"l.points\":\"0.0000,0.0000,0.5000,0.3000,1.0000,1.0000\",\"r.deadzone\":\"0.1\"", e.Log);

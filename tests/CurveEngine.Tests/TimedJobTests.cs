@@ -8,8 +8,6 @@ namespace CurveEngine.Tests
     // The jobs that run on the engine's own timers and threads.
     public class TimedJobTests
     {
-        const string XboxHid = @"HID\VID_045E&PID_0B12&IG_00\7&2C3D4E5F&0&0000";
-
         [Fact]
         public void FixSlotRestartsOnceThePadIsGoneAndIsDoneWhenItIsBack()
         {
@@ -89,7 +87,7 @@ namespace CurveEngine.Tests
                 e["hidhide"] = cleared;
                 Assert.NotNull(e.Event("hiding", m => true.Equals(EngineRun.Get(m, "restored")), 8000));
                 Assert.Contains("active yes\n", e["hidhide"]);
-                Assert.Contains("device " + XboxHid + "\n", e["hidhide"]);
+                Assert.Contains("device " + EngineRun.XboxHid + "\n", e["hidhide"]);
             }
         }
 
@@ -103,8 +101,8 @@ namespace CurveEngine.Tests
                 string xinput = e["xinput"];
                 e["xinput"] = "";
                 Assert.NotNull(e.Event("pad", m => m["pad"].Equals("lost")));
-                string renamed = XboxHid.Replace("7&2C3D4E5F", "7&99AA00BB");
-                e["devices"] = e["devices"].Replace(XboxHid, renamed);
+                string renamed = EngineRun.XboxHid.Replace("7&2C3D4E5F", "7&99AA00BB");
+                e["devices"] = e["devices"].Replace(EngineRun.XboxHid, renamed);
                 e["xinput"] = xinput;
                 Assert.Equal(true, e.Event("pad", m => m["pad"].Equals("rehidden"))["newDevice"]);
                 Assert.Contains("device " + renamed + "\n", e["hidhide"]);
