@@ -44,16 +44,30 @@ static class LoopStandIn
     }
 
     // was: the slot as it read before the loop said it is ready.
-    static void Watch(string slot, string[] was)
+    static void Watch(int n, string[] was)
     {
         Stopwatch sw = Stopwatch.StartNew();
-        int n = int.Parse(slot);
         string[] now = was;
+        // While the pad is missing: the slots it may come back in, its own and each one seen empty
+        // since it went. A pad that stayed in another slot all that time is another pad.
+        HashSet<int> free = new HashSet<int>();
         // The source is said once, when the loop first reads a pad.
         bool said = false;
         while (true)
         {
-            if (now != null && !said) { said = true; Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n } }); }
+            if (now != null) free.Clear();
+            else
+                for (int m = 0; m < 4 && now == null; m++)
+                {
+                    string[] f = ReadSlot(m.ToString());
+                    if (f == null) free.Add(m);
+                    else if (free.Contains(m)) { n = m; now = f; }
+                }
+            if (now != null && !said)
+            {
+                said = true;
+                Say(new Dictionary<string, object> { { "source", "xinput" }, { "slot", n }, { "pid", Process.GetCurrentProcess().Id } });
+            }
             if ((was == null) != (now == null))
                 Say(new Dictionary<string, object> { { "pad", now == null ? "lost" : "found" }, { "slot", n } });
             else if (now != null)
@@ -63,7 +77,7 @@ static class LoopStandIn
             }
             was = now;
             Thread.Sleep(100);
-            now = ReadSlot(slot);
+            now = ReadSlot(n.ToString());
         }
     }
 
@@ -87,7 +101,7 @@ static class LoopStandIn
         string[] pad = ReadSlot(slot.ToString());
         Say(new Dictionary<string, object> {
             { "ready", true }, { "target", target == null || target.Equals("auto") ? "x360" : target }, { "settings", settings } });
-        new Thread(() => Watch(slot.ToString(), pad)) { IsBackground = true }.Start();
+        new Thread(() => Watch(int.Parse(slot.ToString()), pad)) { IsBackground = true }.Start();
 
         string line;
         while ((line = Console.In.ReadLine()) != null)

@@ -17,6 +17,7 @@ namespace CurveEngine.Tests
                 string devices = e["devices"];
                 Assert.Equal("the curve is not on", e.Start().Send("fixSlot")["error"]);
                 e.Send("start", EngineRun.Curve);
+                Assert.True(EngineRun.Until(() => "second".Equals(e.Send("status")["slotOrder"])));
                 Assert.Equal(true, e.Send("fixSlot")["ok"]);
                 Assert.NotNull(e.Event("slotfix", m => m["step"].Equals("stopping")));
                 Assert.Equal("already running", e.Send("fixSlot")["error"]);
@@ -24,8 +25,10 @@ namespace CurveEngine.Tests
                 e.Unplug("045E");
                 Assert.NotNull(e.Event("slotfix", m => m["step"].Equals("plugin")));
                 e["devices"] = devices;
-                e["xinput"] = "0 0 0 0 0 0 0 0\n";
-                Assert.Equal("second", e.Event("slotfix", m => m["step"].Equals("done"))["order"]);
+                // The engine's pad now holds slot 0, so the real one comes back in slot 1.
+                e["xinput"] = "1 0 0 0 0 0 0 0\n";
+                Assert.Equal("first", e.Event("slotfix", m => m["step"].Equals("done"))["order"]);
+                Assert.Equal("first", e.Send("status")["slotOrder"]);
             }
         }
 
