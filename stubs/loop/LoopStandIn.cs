@@ -19,19 +19,20 @@ static class LoopStandIn
         lock (outGate) { Console.Out.WriteLine(json.Serialize(msg)); Console.Out.Flush(); }
     }
 
-    // The slot's fields in the world's xinput file, or null while the slot is empty.
-    static string[] ReadSlot(string slot)
+    // The fields of each connected slot in the world's xinput file, by slot.
+    static Dictionary<int, string[]> ReadSlots()
     {
+        Dictionary<int, string[]> slots = new Dictionary<int, string[]>();
         try
         {
             foreach (string line in File.ReadAllLines("xinput"))
             {
                 string[] f = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (f.Length >= 4 && f[0] == slot) return f;
+                if (f.Length >= 4) slots[int.Parse(f[0])] = f;
             }
         }
         catch { }
-        return null;
+        return slots;
     }
 
     // Buttons, and each trigger past XInput's threshold of 30.
@@ -43,11 +44,13 @@ static class LoopStandIn
         };
     }
 
-    // was: the slot as it read before the loop said it is ready.
-    static void Watch(int n, string[] was)
+    // slots: as they read before the loop said it is ready.
+    static void Watch(int n, Dictionary<int, string[]> slots)
     {
         Stopwatch sw = Stopwatch.StartNew();
-        string[] now = was;
+        string[] was, now;
+        slots.TryGetValue(n, out was);
+        now = was;
         // While the pad is missing: the slots it may come back in, its own and each one seen empty
         // since it went. A pad that stayed in another slot all that time is another pad.
         HashSet<int> free = new HashSet<int>();
@@ -59,9 +62,8 @@ static class LoopStandIn
             else
                 for (int m = 0; m < 4 && now == null; m++)
                 {
-                    string[] f = ReadSlot(m.ToString());
-                    if (f == null) free.Add(m);
-                    else if (free.Contains(m)) { n = m; now = f; }
+                    if (!slots.ContainsKey(m)) free.Add(m);
+                    else if (free.Contains(m)) { n = m; now = slots[m]; }
                 }
             if (now != null && !said)
             {
@@ -77,7 +79,8 @@ static class LoopStandIn
             }
             was = now;
             Thread.Sleep(100);
-            now = ReadSlot(n.ToString());
+            slots = ReadSlots();
+            slots.TryGetValue(n, out now);
         }
     }
 
@@ -98,10 +101,10 @@ static class LoopStandIn
         object target, slot;
         settings.TryGetValue("target", out target);
         if (!settings.TryGetValue("slot", out slot)) slot = "0";
-        string[] pad = ReadSlot(slot.ToString());
+        Dictionary<int, string[]> slots = ReadSlots();
         Say(new Dictionary<string, object> {
             { "ready", true }, { "target", target == null || target.Equals("auto") ? "x360" : target }, { "settings", settings } });
-        new Thread(() => Watch(int.Parse(slot.ToString()), pad)) { IsBackground = true }.Start();
+        new Thread(() => Watch(int.Parse(slot.ToString()), slots)) { IsBackground = true }.Start();
 
         string line;
         while ((line = Console.In.ReadLine()) != null)
