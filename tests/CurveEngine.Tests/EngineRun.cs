@@ -78,6 +78,12 @@ namespace CurveEngine.Tests
             return Process.Start(psi);
         }
 
+        // The engine as the README starts it, through the runtime under the engine's name.
+        public static Process Engine(string args, string dir)
+        {
+            return Run(Path.Combine(Bin, "curve-controller-engine"), Path.Combine(Bin, "curve-controller-engine.exe") + " " + args, dir);
+        }
+
         // A harmless program running under another's process name, once it shows by that name.
         public Process RunAs(string name)
         {
@@ -90,8 +96,7 @@ namespace CurveEngine.Tests
 
         public EngineRun Start(params string[] args)
         {
-            Proc = Run(Path.Combine(Bin, "curve-controller-engine"), Path.Combine(Bin, "curve-controller-engine.exe")
-                + " --data " + Data + " --bin " + BinDir + " " + string.Join(" ", args), World);
+            Proc = Engine("--data " + Data + " --bin " + BinDir + " " + string.Join(" ", args), World);
             NamedPipeClientStream pipe = new NamedPipeClientStream(".", "CurveController", PipeDirection.InOut, PipeOptions.Asynchronous);
             Stopwatch sw = Stopwatch.StartNew();
             while (!pipe.IsConnected)

@@ -125,7 +125,7 @@ namespace CurveEngine.Tests
                 else if (how == "SIGINT") Process.Start("kill", "-INT " + engine.Id).WaitForExit();
                 else
                 {
-                    Process q = EngineRun.Run(Path.Combine(EngineRun.Bin, "curve-controller-engine"), Path.Combine(EngineRun.Bin, "curve-controller-engine.exe") + " --quit", e.World);
+                    Process q = EngineRun.Engine("--quit", e.World);
                     q.WaitForExit();
                     Assert.Equal(0, q.ExitCode);
                     Assert.True(engine.HasExited);
