@@ -106,7 +106,7 @@ namespace CurveEngine
         private static byte[] Receive(IntPtr h, uint code, int size, out int got)
         {
             byte[] buf = new byte[size];
-            // A failed read yields null with got = 0, which callers read as an empty list or a
+            // A failed read yields null with got = 0, which Status reads as an empty list or a
             // false flag. This includes a list longer than the buffer.
             if (!DeviceIoControl(h, code, null, 0, buf, size, out got, IntPtr.Zero)) { got = 0; return null; }
             return buf;
@@ -184,16 +184,19 @@ namespace CurveEngine
                 // Merging keeps the entries of other programs. Contains compares the converted
                 // paths exactly, so a path differing only in case is added again.
                 byte[] existingBytes = Receive(h, IOCTL_GET_WHITELIST, 16 * 1024, out got);
+                int eWl = existingBytes == null ? Marshal.GetLastWin32Error() : 0;
                 List<string> wl = FromMultiSz(existingBytes, got);
                 foreach (string app in apps)
                 {
                     string nt = ToNtPath(app);
                     if (!wl.Contains(nt)) wl.Add(nt);
                 }
-                bool gotWl = Send(h, IOCTL_SET_WHITELIST, ToMultiSz(wl));
+                // A whitelist that could not be read is not written back, since that would erase
+                // the other programs' entries.
+                bool gotWl = existingBytes != null && Send(h, IOCTL_SET_WHITELIST, ToMultiSz(wl));
                 // Each error code is captured right after its own call, because the next call
                 // overwrites it.
-                int eWl = gotWl ? 0 : Marshal.GetLastWin32Error();
+                if (!gotWl && existingBytes != null) eWl = Marshal.GetLastWin32Error();
                 bool gotBl = Send(h, IOCTL_SET_BLACKLIST, ToMultiSz(devices));
                 int eBl = gotBl ? 0 : Marshal.GetLastWin32Error();
                 // Inverse is turned off, so the whitelist stays the list of programs that still
@@ -207,11 +210,11 @@ namespace CurveEngine
                 bool on = readBack != null && got > 0 && readBack[0] != 0;
 
                 HidHideResult r = new HidHideResult();
-                // Ok comes only from the read-back flag. The individual write results are reported
-                // only when that flag reads off.
-                r.Ok = on;
+                // Ok needs the read-back flag and both lists written, since hiding without them
+                // leaves the pad seen or the loop blind. The failed writes are reported then.
+                r.Ok = on && gotWl && gotBl;
                 r.Active = on;
-                if (!on)
+                if (!r.Ok)
                 {
                     List<string> why = new List<string>();
                     if (!gotWl) why.Add("whitelist failed (" + eWl + ")");

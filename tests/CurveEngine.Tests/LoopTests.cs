@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CurveEngine.Tests
@@ -53,12 +54,16 @@ namespace CurveEngine.Tests
         [InlineData("bus", "The ViGEmBus driver is installed but not running.")]
         [InlineData("Nefarius.ViGEm.Client.dll", "vigem_missing")]
         [InlineData("curve-controller-loop.exe", "the controller loop is missing from this build")]
+        [InlineData("whitelist", "Not started, so nothing doubles: whitelist failed (122)")]
         public void AStartThatCannotRunSaysWhyAndHidesNothing(string missing, string error)
         {
             using (EngineRun e = new EngineRun())
             {
                 if (missing == "pad") e.Unplug("VID_");
                 if (missing == "bus") e["bus-off"] = "";
+                // A whitelist longer than the 16 KB read buffer.
+                string others = string.Concat(Enumerable.Range(0, 100).Select(i => "app /other/" + new string('x', 90) + i + "\n"));
+                if (missing == "whitelist") e["hidhide"] = "active no\ninverse no\n" + others;
                 if (missing.EndsWith(".exe") || missing.EndsWith(".dll"))
                 {
                     e.BinDir = EngineRun.Temp();
@@ -70,6 +75,7 @@ namespace CurveEngine.Tests
                 Assert.StartsWith(error, (string)r["error"]);
                 Assert.Equal(false, e.Send("status")["running"]);
                 Assert.StartsWith("active no\n", e["hidhide"]);
+                if (missing == "whitelist") Assert.Equal("active no\ninverse no\n" + others, e["hidhide"]);
             }
         }
 
@@ -96,6 +102,7 @@ namespace CurveEngine.Tests
                 Assert.Equal(true, e.Send("update", new { exponent = 2, left = new { exponent = 3 } })["ok"]);
                 Assert.True(EngineRun.Until(() => e.Log.Contains("{\"applied\":{\"exponent\":\"2\",\"l.amount\":\"3\"}}")));
                 Assert.Contains("\"left\":{\"exponent\":3}", e.DataFile("engine.json"));
+                Assert.Contains("\"target\":\"auto\",\"exponent\":2,", e.DataFile("engine.json"));
                 e.Send("stop");
                 Assert.Equal("not running", e.Send("update", new { exponent = 2 })["error"]);
             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -76,6 +77,25 @@ namespace CurveEngine.Tests
                 Thread.Sleep(1500);
                 Assert.Null(EngineRun.Loop());
                 Assert.Single(e.Received, m => "restarted".Equals(EngineRun.Get(m, "evt")));
+            }
+        }
+
+        [Fact]
+        public void ALoopThatKeepsDyingIsRestartedFiveTimes()
+        {
+            using (EngineRun e = new EngineRun().Start())
+            {
+                e.Send("start", EngineRun.Curve);
+                for (int attempt = 1; attempt <= 6; attempt++)
+                {
+                    Assert.True(EngineRun.Until(() => e.Send("status")["running"].Equals(true)));
+                    EngineRun.Loop().Kill();
+                    if (attempt <= 5) Assert.NotNull(e.Event("restarted", m => attempt.Equals(EngineRun.Get(m, "attempt"))));
+                }
+                Assert.True(EngineRun.Until(() => e.Send("status")["running"].Equals(false)));
+                Thread.Sleep(1000);
+                Assert.Null(EngineRun.Loop());
+                Assert.Equal(5, e.Received.Count(m => "restarted".Equals(EngineRun.Get(m, "evt"))));
             }
         }
 
