@@ -70,9 +70,11 @@ namespace CurveEngine.Tests
             using (EngineRun e = new EngineRun().Start())
             {
                 e.Send("start", EngineRun.Curve);
+                e.Send("update", new { holdButton = "LB" });
                 EngineRun.Loop().Kill();
                 Assert.NotNull(e.Event("restarted"));
                 Assert.True(EngineRun.Until(() => e.Send("status")["running"].Equals(true) && e["hidhide"].Contains("active yes")));
+                Assert.True(EngineRun.Until(() => e.Log.Split(new[] { "{\"applied\":{\"hold\":\"LB\"}}" }, 0).Length == 3));
                 e.Send("stop");
                 Thread.Sleep(1500);
                 Assert.Null(EngineRun.Loop());
