@@ -259,7 +259,7 @@ namespace CurveEngine
                     autoStartPending = false;
                     if (opts == null) return Fail("no options");
                     Dictionary<string, object> r = loop.Start(opts);
-                    if (B(Get(r, "ok")))
+                    if (IsTrue(Get(r, "ok")))
                     {
                         // Only a start that succeeded becomes the curve restarted at boot and by
                         // the hotkey.
@@ -276,7 +276,7 @@ namespace CurveEngine
                 case "update":
                 {
                     Dictionary<string, object> r = loop.Update(opts ?? new Dictionary<string, object>());
-                    if (B(Get(r, "ok")) && loop.LastStart != null)
+                    if (IsTrue(Get(r, "ok")) && loop.LastStart != null)
                     {
                         config.lastStart = loop.LastStart;
                         SaveConfig();
@@ -315,12 +315,12 @@ namespace CurveEngine
                     return Read(opts);
 
                 case "setAutoStart":
-                    config.autoStart = B(Get(opts, "on"));
+                    config.autoStart = IsTrue(Get(opts, "on"));
                     SaveConfig();
                     return Ok(new Dictionary<string, object> { { "autoStart", config.autoStart } });
 
                 case "setPadMode":
-                    config.padMode = B(Get(opts, "on"));
+                    config.padMode = IsTrue(Get(opts, "on"));
                     SaveConfig();
                     // Turning pad mode on also stops a running curve; turning it off starts
                     // nothing.
@@ -357,7 +357,7 @@ namespace CurveEngine
         /// Null and anything other than a bool, "true" or "1" (any case) count as false. A number 1
         /// gives "1" and counts as true.
         /// </summary>
-        static bool B(object v)
+        static bool IsTrue(object v)
         {
             if (v == null) return false;
             if (v is bool) return (bool)v;
@@ -411,7 +411,7 @@ namespace CurveEngine
                 if (config.lastStart != null)
                 {
                     Dictionary<string, object> r = loop.Start(config.lastStart);
-                    bool ok = B(Get(r, "ok"));
+                    bool ok = IsTrue(Get(r, "ok"));
                     Emit("started", new Dictionary<string, object> { { "ok", ok }, { "error", Get(r, "error") } });
                     return ok;
                 }
@@ -508,8 +508,8 @@ namespace CurveEngine
                 try { b = Convert.ToInt32(e["b"]); ms = Convert.ToInt64(e["t"]); } catch { }
                 List<string> keys = new List<string>();
                 foreach (object[] m in BtnNames) if ((b & (int)m[0]) != 0) keys.Add((string)m[1]);
-                if (B(Get(e, "lt"))) keys.Add("LT");
-                if (B(Get(e, "rt"))) keys.Add("RT");
+                if (IsTrue(Get(e, "lt"))) keys.Add("LT");
+                if (IsTrue(Get(e, "rt"))) keys.Add("RT");
                 // Entries at 1200 and 1450 ms print as "1450 ms (+250 ms)"; the first has no
                 // delta.
                 sb.Append(ms).Append(" ms").Append(prev >= 0 ? " (+" + (ms - prev) + " ms)" : "")
@@ -566,8 +566,8 @@ namespace CurveEngine
                 {
                     Log("auto start", new Dictionary<string, object> { { "afterMs", sw.ElapsedMilliseconds } });
                     Dictionary<string, object> r = loop.Start(config.lastStart);
-                    Emit("started", new Dictionary<string, object> { { "ok", B(Get(r, "ok")) }, { "error", Get(r, "error") }, { "auto", true } });
-                    if (B(Get(r, "ok"))) { autoStartPending = false; continue; }
+                    Emit("started", new Dictionary<string, object> { { "ok", IsTrue(Get(r, "ok")) }, { "error", Get(r, "error") }, { "auto", true } });
+                    if (IsTrue(Get(r, "ok"))) { autoStartPending = false; continue; }
                     // After a failed start, waits 15 s before trying again.
                     Thread.Sleep(15000);
                     continue;

@@ -18,7 +18,7 @@ namespace CurveEngine
         /// -1 means no slot has been found. The XInput scan only yields slots 0 to 3.
         /// </summary>
         public int RealSlot = -1;
-        public int VisibleCount = -1; // how many resume pads the game can see; -1 = never checked
+        public int VisibleCount = -1; // how many pads the games can see; -1 = never checked
         public List<int> VisibleSlots = new List<int>();
     }
 }

@@ -8,27 +8,27 @@ using System.Runtime.InteropServices;
 static class Probe
 {
     [StructLayout(LayoutKind.Sequential)]
-    struct GP
+    struct Gamepad
     {
-        public ushort b;
+        public ushort buttons;
         public byte lt, rt;
         public short lx, ly, rx, ry;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct ST
+    struct State
     {
-        public uint n;
-        public GP g;
+        public uint packet;
+        public Gamepad pad;
     }
 
     [DllImport("xinput1_4.dll", EntryPoint = "XInputGetState")]
-    static extern uint Get14(uint i, ref ST s);
+    static extern uint Get14(uint i, ref State s);
 
     [DllImport("xinput1_3.dll", EntryPoint = "XInputGetState")]
-    static extern uint Get13(uint i, ref ST s);
+    static extern uint Get13(uint i, ref State s);
 
-    static uint Get(uint i, ref ST s) {
+    static uint Get(uint i, ref State s) {
         // Falls back to xinput1_3 only when xinput1_4.dll cannot be loaded.
         try { return Get14(i, ref s); }
         catch (DllNotFoundException) { return Get13(i, ref s); }
@@ -37,7 +37,7 @@ static class Probe
     static int Main() {
         string found = "";
         for (uint i = 0; i < 4; i++) {
-            ST st = new ST();
+            State st = new State();
             uint r;
             // Any exception, such as neither DLL loading, leaves a nonzero result, so the slot is
             // skipped.
