@@ -134,7 +134,7 @@ namespace CurveEngine
         }
 
         // Returns the parent's device instance ID string (not the handles, the strings).
-        public static string ParentId(string id, uint devInst, out uint parentInst)
+        public static string ParentId(uint devInst, out uint parentInst)
         {
             parentInst = 0;
             if (CM_Get_Parent(out parentInst, devInst, 0) != 0) return "";
@@ -256,11 +256,11 @@ namespace CurveEngine
                 if (!xna && !Vendors.IsMatch(p.Id)) continue;
                 if (!xna && p.Id.IndexOf("&IG_", StringComparison.OrdinalIgnoreCase) < 0
                          && !Kinds.IsMatch(p.Name)
-                         && !System.Text.RegularExpressions.Regex.IsMatch(p.HardwareIds, @"UP:0001_U:000[45]", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                         && !Regex.IsMatch(p.HardwareIds, @"UP:0001_U:000[45]", RegexOptions.IgnoreCase))
                     continue;
                 if (p.Id.IndexOf("VIGEM", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 // The virtual output of ViGEmBus is a new device of a known stock type.
-                if (System.Text.RegularExpressions.Regex.IsMatch(p.Id, "VID_045E&PID_028E|VID_054C&PID_05C4", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                if (Regex.IsMatch(p.Id, "VID_045E&PID_028E|VID_054C&PID_05C4", RegexOptions.IgnoreCase)
                     && IsVirtual(p.DevInst)) continue;
                 result.Add(p.Id);
 
@@ -270,7 +270,7 @@ namespace CurveEngine
                 for (int j = 0; j < 3; j++)
                 {
                     uint par;
-                    string parentId = ParentId("", cur, out par);
+                    string parentId = ParentId(cur, out par);
                     if (parentId.Length == 0) break;
                     if (!parentId.StartsWith("USB", StringComparison.OrdinalIgnoreCase)) break;
                     if (parentId.IndexOf("ROOT_HUB", StringComparison.OrdinalIgnoreCase) >= 0) break;

@@ -9,15 +9,15 @@ namespace CurveEngine
     internal static class HidHide
     {
         private const string DEVICE_PATH = @"\\.\HidHide";
-        private const uint HID_HIDE_DEVICE_TYPE = 32769;
-        private static readonly uint IOCTL_GET_WHITELIST = Ctl(2048);
-        private static readonly uint IOCTL_SET_WHITELIST = Ctl(2049);
-        private static readonly uint IOCTL_GET_BLACKLIST = Ctl(2050);
-        private static readonly uint IOCTL_SET_BLACKLIST = Ctl(2051);
-        private static readonly uint IOCTL_GET_ACTIVE = Ctl(2052);
-        private static readonly uint IOCTL_SET_ACTIVE = Ctl(2053);
-        private static readonly uint IOCTL_GET_WLINVERSE = Ctl(2054);
-        private static readonly uint IOCTL_SET_WLINVERSE = Ctl(2055);
+        private const uint HID_HIDE_DEVICE_TYPE = 0x8001;
+        private static readonly uint IOCTL_GET_WHITELIST = Ctl(0x800);
+        private static readonly uint IOCTL_SET_WHITELIST = Ctl(0x801);
+        private static readonly uint IOCTL_GET_BLACKLIST = Ctl(0x802);
+        private static readonly uint IOCTL_SET_BLACKLIST = Ctl(0x803);
+        private static readonly uint IOCTL_GET_ACTIVE = Ctl(0x804);
+        private static readonly uint IOCTL_SET_ACTIVE = Ctl(0x805);
+        private static readonly uint IOCTL_GET_WLINVERSE = Ctl(0x806);
+        private static readonly uint IOCTL_SET_WLINVERSE = Ctl(0x807);
 
         private static readonly IntPtr INVALID = new IntPtr(-1);
 
@@ -32,7 +32,7 @@ namespace CurveEngine
         private static extern int QueryDosDevice(string name, StringBuilder target, int max);
 
         /// <summary>
-        /// Builds a Windows CTL_CODE with METHOD_BUFFERED (0) and read access. For example, fn 2048
+        /// Builds a Windows CTL_CODE with METHOD_BUFFERED (0) and read access. For example, fn 0x800
         /// gives 0x80010000 | 0x4000 | 0x2000 = 0x80016000.
         /// </summary>
         private static uint Ctl(uint fn) { return (HID_HIDE_DEVICE_TYPE << 16) | (1u << 14) /*FILE_READ_ACCESS*/ | (fn << 2); }
